@@ -20,7 +20,7 @@ namespace AstStatusMonitor
 	    private static int kDefaultConfigCheckInterval = 900;	// 15 minutes
 	    private static string sDefaultUrl = null;
 	    private static string sAdUrl = null;
-	    private static string sConfigUrl = "http://config.example/config.xml";
+	    private static string sConfigUrl = Properties.Settings.Default.ConfigUrl;
 	    private static string sNoSoundMD5Hash = "dd5a91d047d8d724e40506d745c09fcb";
 	    
 	    private System.ComponentModel.IContainer components;
@@ -60,7 +60,7 @@ namespace AstStatusMonitor
 	    private void InitializeComponent()
 	    {
 			this.components = new System.ComponentModel.Container();
-			System.Resources.ComponentResourceManager resources = new System.Resources.ComponentResourceManager(typeof(Notification));
+			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Notification));
 			this.taskbarNotifier = new System.Windows.Forms.NotifyIcon(this.components);
 			this.taskbarContextMenu = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.setReceptionistModeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();

@@ -11,5 +11,14 @@ namespace AstStatusMonitor.Properties {
 	    {
 		    get { return defaultInstance; }
 	    }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://config.example/config.xml")]
+        public string ConfigUrl {
+            get {
+                return ((string)(this["ConfigUrl"]));
+            }
+        }
     }
 }
