@@ -116,7 +116,7 @@ namespace AstStatusMonitor
 	    Notification.configSettings["AutoStart"] = (autoStart.Checked ? "1" : "0");
 	    
 	    // Enable autostart if requested!
-	    Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+	    Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
 	    if(Notification.configSettings["AutoStart"] == "1")
 	    {
 		    regKey.SetValue("ZALTEZA_StatusMon", Application.ExecutablePath);
@@ -162,9 +162,8 @@ namespace AstStatusMonitor
 	    	agentChecklist.Items.Add(a, chk);
 	    }
 	    
-	    if(true == Notification.configSettings.TryGetValue("AutoStart", out val) 
-		    	&& val == "1")
-		    	autoStart.Checked = true;
+	    if(true == Notification.configSettings.TryGetValue("AutoStart", out val))
+		    	autoStart.Checked = (val == "1");
 	    
     }
   }

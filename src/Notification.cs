@@ -53,6 +53,7 @@ namespace AstStatusMonitor
 	    	if( disposing && components != null ) 
 	    	{
 				components.Dispose();
+				taskbarNotifier.Dispose();	// Mono's NotifyIcon doesn't join its container
 			}
 			base.Dispose( disposing );
 	    }
@@ -403,7 +404,7 @@ namespace AstStatusMonitor
 		    		if(filename.Substring(0, filename.IndexOf('.')) == agent.agentName)
 		    		{
 		    			if((bool)agent.newItems[key] == false)
-		    				break;
+		    				continue;
 		    				
 		    			string title = (agent.friendlyName == null) ? agent.agentName : agent.friendlyName;
 				    	if(agent.agentLinkText == null)
