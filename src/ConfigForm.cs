@@ -131,6 +131,7 @@ namespace AstStatusMonitor
 		    {
 		    }
 	    }
+	    regKey.Close();
 	    
 	    for(int idx = 0; idx < agentChecklist.Items.Count; idx++)
 	    {

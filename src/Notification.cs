@@ -7,6 +7,7 @@ using System.Net;
 using System.Xml;
 using System.Reflection;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Drawing;
 
@@ -14,7 +15,7 @@ namespace AstStatusMonitor
 {
 	public class Notification : System.Windows.Forms.Form
 	{
-	    public static Dictionary<string, string> configSettings = new Dictionary<string, string>();
+	    public static ConcurrentDictionary<string, string> configSettings = new ConcurrentDictionary<string, string>();
 	    public static Dictionary<string, Agent> activeAgents = new Dictionary<string, Agent>();
 	    private static int kDefaultRefreshInterval = 30;
 	    private static int kDefaultConfigCheckInterval = 900;	// 15 minutes
@@ -355,8 +356,10 @@ namespace AstStatusMonitor
 			        }
 		        }
 		        activeAgents = newAgents;
+				this.Invoke((MethodInvoker)delegate {
 				this.taskbarNotifier.Icon = greenState;
 				this.taskbarNotifier.Text = "No new messages.";
+				});
 			}
 			catch(Exception)
 			{
@@ -398,6 +401,7 @@ namespace AstStatusMonitor
 	    	Dictionary<string, string> titles = new Dictionary<string, string>();
 	    	foreach(Agent agent in activeAgents.Values)
 	    	{
+		    	lock(agent)
 		    	foreach(string key in agent.items.Keys)
 		    	{
 		    		string filename = (string)agent.items[key];
@@ -480,7 +484,7 @@ namespace AstStatusMonitor
 	    	bool alertIcon = false;
 	    	if(num > 0)
 	    	{
-		    	taskbarNotifier.Text = ""+num + " new message"+(num>1?"s":"");
+		    	this.Invoke((MethodInvoker)delegate { taskbarNotifier.Text = ""+num + " new message"+(num>1?"s":""); });
 	    		string txt = GetNotificationText();
 	    		if(alertNotification && txt.Length > 0)
 	    		{
@@ -503,12 +507,14 @@ namespace AstStatusMonitor
 	    		}
 	    	}
 	    	else
-	    		taskbarNotifier.Text = "No new messages.";
+	    		this.Invoke((MethodInvoker)delegate { taskbarNotifier.Text = "No new messages."; });
 
+	    	this.Invoke((MethodInvoker)delegate {
 	    	if(alertIcon)
 		    	taskbarNotifier.Icon = redState;
 	    	else
 		    	taskbarNotifier.Icon = greenState;
+	    	});
 	    }
 	    
 	    private void ShowNotificationWindow()
@@ -574,6 +580,7 @@ namespace AstStatusMonitor
 			        string modStr = line.Substring(0, spaceIdx);
 			        string md5Str = line.Substring(spaceIdx+1);
 			        
+			        lock(a)
 			        if(md5Str != sNoSoundMD5Hash)
 			        {
 		        		if(!a.items.Contains(md5Str) && !a.newItems.Contains(md5Str))
@@ -586,8 +593,11 @@ namespace AstStatusMonitor
 		        		tmpNewItems[md5Str] = a.newItems[md5Str];
 		        	}
 		        }
-				a.items = tmpItems;
-				a.newItems = tmpNewItems;
+				lock(a)
+				{
+					a.items = tmpItems;
+					a.newItems = tmpNewItems;
+				}
 
 				// Save MD5 values to the settings
 				string configValue = "";
@@ -627,6 +637,7 @@ namespace AstStatusMonitor
 		        int newMsgs = 0;
 		        foreach(Agent agent in activeAgents.Values)
 		        {
+			        lock(agent)
 			        foreach(String md5 in agent.items.Keys)
 			        {
 				        if((bool)agent.newItems[md5] == true)
@@ -646,6 +657,7 @@ namespace AstStatusMonitor
 	    	if(activeAgents.ContainsKey(props.Key) == true)
 	    	{
 		    	Agent a = activeAgents[props.Key];
+		    	lock(a)
 		    	foreach(string md5 in a.items.Keys)
 		    	{
 		    		if(props.Value.Contains((string)a.items[md5]))
@@ -692,6 +704,7 @@ namespace AstStatusMonitor
 				archivesMenu.DropDownItems.Add(agentMenu);
 				
 				int msgIdx = 1;
+		        lock(agent)
 		        foreach(string md5 in agent.items.Keys)
 		        {
 					ToolStripMenuItem msgItem = new ToolStripMenuItem("Message "+msgIdx++);
