@@ -595,8 +595,8 @@ namespace AstStatusMonitor
 		        }
 				lock(a)
 				{
-					a.items = tmpItems;
-					a.newItems = tmpNewItems;
+				a.items = tmpItems;
+				a.newItems = tmpNewItems;
 				}
 
 				// Save MD5 values to the settings
