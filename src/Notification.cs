@@ -194,15 +194,15 @@ namespace AstStatusMonitor
 		        	System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForAssembly();
 	            System.IO.IsolatedStorage.IsolatedStorageFileStream dataFile = 
 	            	new System.IO.IsolatedStorage.IsolatedStorageFileStream("app.settings", System.IO.FileMode.OpenOrCreate, isoStore);
-				System.IO.StreamReader sw = new System.IO.StreamReader(dataFile);
-				while(!sw.EndOfStream)
+				System.IO.StreamReader sr = new System.IO.StreamReader(dataFile);
+				while(!sr.EndOfStream)
 				{
-					line = sw.ReadLine();
+					line = sr.ReadLine();
 					string key = line.Substring(0, line.IndexOf('='));
 					string val = line.Substring(line.IndexOf('=')+1);
 					configSettings[key] = val;
 				}
-				sw.Close();
+				sr.Close();
 	        }
 	        catch(Exception)
 	        {
@@ -440,7 +440,7 @@ namespace AstStatusMonitor
 	    {
 	    	WebRequest wReq = null;
 	    	WebResponse wRes = null;
-	    	System.IO.StreamReader sw = null;
+	    	System.IO.StreamReader sr = null;
 	    	string content = "";
 	    	if(link != null)
 	    	{
@@ -448,10 +448,10 @@ namespace AstStatusMonitor
 		    	{
 			    	wReq = WebRequest.Create(link);
 			    	wRes = wReq.GetResponse();
-					sw = new System.IO.StreamReader(wRes.GetResponseStream());
-					while(!sw.EndOfStream)
+					sr = new System.IO.StreamReader(wRes.GetResponseStream());
+					while(!sr.EndOfStream)
 					{
-						content += sw.ReadLine();
+						content += sr.ReadLine();
 					}
 		    	}
 		    	catch(Exception)
@@ -460,7 +460,7 @@ namespace AstStatusMonitor
 		    	}
 		    	finally
 		    	{
-		    		if(sw != null) { sw.Close(); sw.Dispose(); }
+		    		if(sr != null) { sr.Close(); sr.Dispose(); }
 		    		if(wRes != null) { wRes.Close(); }
 		    		if(wReq != null) { wReq.Abort(); }
 		    	}
