@@ -549,7 +549,6 @@ namespace AstStatusMonitor
 	        {
 	        	if(agentPair.Value.subscribed == true)
 	        	{
-		        	DateTime.Now.Subtract(agentPair.Value.lastCheckTime);
 		        	if(agentPair.Value.lastCheckTime.AddSeconds(agentPair.Value.refreshInterval) < DateTime.Now)
 		        	{	        	
 		        		agentPair.Value.lastCheckTime = DateTime.Now;
@@ -615,7 +614,7 @@ namespace AstStatusMonitor
 	        {
 		        Console.WriteLine("Exception: "+e.Message);
 		        Console.WriteLine("Path: "+checkPath);
-		        Console.WriteLine(e.StackTrace.ToString());
+		        Console.WriteLine(e.StackTrace);
 	        }
 	        finally
 	        {
